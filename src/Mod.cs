@@ -12,6 +12,8 @@ using Il2CppVampireSurvivors.Data.Stage;
 using Il2CppVampireSurvivors.Data.Weapons;
 using Il2CppVampireSurvivors.Framework.Saves;
 
+[assembly: MelonInfo(typeof(NoUniverseRestrictions.Mod), "NoUniverseRestrictions", "1.0.0", null)]
+
 namespace NoUniverseRestrictions;
 
 public class Mod : MelonMod
