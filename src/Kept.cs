@@ -65,8 +65,9 @@ internal static class Kept
     internal static void Clear()
     {
         _entries = new();
-        // File.Delete does not throw when the file is absent.
-        File.Delete(FilePath);
+        // File.Delete throws when the folder is absent, as it is when nothing was ever set aside.
+        if (File.Exists(FilePath))
+            File.Delete(FilePath);
     }
 }
 
