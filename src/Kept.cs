@@ -96,7 +96,7 @@ internal static class SaveFilter
             var prefix = slot == "WH_40K" ? "WS_AOS_" : slot == "WH_AOS" ? "WS_40K_" : null;
             if (prefix is not null && data is JsonObject containers)
             {
-                var galaxy = new JsonObject();
+                var slotRemoved = new JsonObject();
                 foreach (var (key, value) in containers.ToList())
                 {
                     // The prefix test ignores case, but the "both" lookup uses the exact id
@@ -104,10 +104,10 @@ internal static class SaveFilter
                     var moved = Take(value, id => id.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
                                                && !both.Contains(id));
                     if (moved != null)
-                        galaxy[key] = moved;
+                        slotRemoved[key] = moved;
                 }
-                if (galaxy.Count > 0)
-                    removed[slot] = galaxy;
+                if (slotRemoved.Count > 0)
+                    removed[slot] = slotRemoved;
             }
         }
         // When nothing was taken the input text comes back untouched rather than being
