@@ -128,9 +128,9 @@ internal static class SaveFilter
         {
             // A slot missing from the save being read is skipped, so its set-aside data stays set
             // aside and is not added.
-            if (slots[slot] is not JsonObject containers || data is not JsonObject save)
+            if (slots[slot] is not JsonObject containers || data is not JsonObject setAside)
                 continue;
-            changed |= Add(containers, save);
+            changed |= Add(containers, setAside);
         }
         return changed ? Text(root) : json;
     }
