@@ -204,8 +204,8 @@ internal static class SaveFilter
                 changed = true;
                 continue;
             }
-            if (existing is JsonObject to && value is JsonObject objTo)
-                changed |= Add(to, objTo);
+            if (existing is JsonObject objTo && value is JsonObject objFrom)
+                changed |= Add(objTo, objFrom);
             else if (existing is JsonArray arrTo && value is JsonArray arrFrom)
             {
                 // Add-if-absent: objects by their "type", anything else by its content.
